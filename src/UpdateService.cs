@@ -21,7 +21,7 @@ public sealed class UpdateService
     {
         // The current Unix time in the query string keeps caches from serving an older manifest.
         var bust = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
-        var url = "https://updates.example/updates/manifest.json?t=" + bust;
+        var url = LauncherConfig.ManifestUrl + "?t=" + bust;
         using var resp = await Http.GetAsync(url, ct).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
         await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
